@@ -33,7 +33,6 @@ new Thread(() =>
     commands.Add("quit");
 }) { IsBackground = true }.Start();
 
-var watch = System.Diagnostics.Stopwatch.StartNew();
 for (long tick = 1; ; tick++)
 {
     Clock.Time = tick * 0.02f;
@@ -53,7 +52,7 @@ for (long tick = 1; ; tick++)
             Console.WriteLine($"error: {e.Message}");
         }
     }
-    Thread.Sleep((int)Math.Max(0, tick * 20 - watch.ElapsedMilliseconds));
+    Thread.Sleep(20);
 }
 
 bool Run(string[] a)

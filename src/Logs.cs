@@ -2,9 +2,7 @@ using BepInEx.Logging;
 
 namespace SolnoNor
 {
-    /// <summary>
-    /// Writes through the plug-in's BepInEx log source, which the plug-in sets when it loads.
-    /// </summary>
+    // Writes through the plug-in's BepInEx log source, set when the plug-in loads.
     public class Logs
     {
         public static ManualLogSource log;

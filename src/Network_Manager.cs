@@ -51,9 +51,8 @@ namespace SolnoNor
                 }
 
                 for (int i = 0; i < 4; i++) {
-                    var player = SNet.Slots[i];
-                    if (slot_SNet[i] != player)
-                        resetSlot(i, player);
+                    if (slot_SNet[i] != SNet.Slots[i])
+                        resetSlot(i, SNet.Slots[i]);
                 }
 
                 if (SolnoNor_Moniter.m_canUpdate && !SNet.IsInLobby)
@@ -106,18 +105,16 @@ namespace SolnoNor
             var reader = new BinaryReader(new MemoryStream(data));
             byte type = reader.ReadByte();
 
-            if (type == MSG_HEARTBEAT) {
+            if (type >= MSG_HEARTBEAT) {
                 uint index = reader.ReadUInt32();
-                send(slot_SNet[slot], MSG_HEARTBEAT_ECHO, w => w.Write(index));
-                return;
-            }
-            if (type == MSG_HEARTBEAT_ECHO) {
-                uint index = reader.ReadUInt32();
+                if (type == MSG_HEARTBEAT)
+                    send(slot_SNet[slot], MSG_HEARTBEAT_ECHO, w => w.Write(index));
                 // Zero means no heartbeat is outstanding, so a late duplicate echo is dropped.
-                if (lastHeartBeatTime[slot] == 0) return;
-                float sentTime = slot_coreVer[slot] < SolnoNor_Moniter.heartBeatV2 ? heartBeatBuffer[index] : lastHeartBeatTime[slot];
-                slot_ping[slot] = Math.Min((int)((Clock.Time - sentTime) * 1000), 999);
-                lastHeartBeatTime[slot] = 0;
+                else if (lastHeartBeatTime[slot] != 0) {
+                    float sentTime = slot_coreVer[slot] < SolnoNor_Moniter.heartBeatV2 ? heartBeatBuffer[index] : lastHeartBeatTime[slot];
+                    slot_ping[slot] = Math.Min((int)((Clock.Time - sentTime) * 1000), 999);
+                    lastHeartBeatTime[slot] = 0;
+                }
                 return;
             }
 
@@ -170,18 +167,14 @@ namespace SolnoNor
             }
         }
 
-        /// <summary>
-        /// "I run the core, version V", to the player or, when null, to every other human.
-        /// </summary>
+        // "I run the core, version V", to the player or, when null, to every other human.
         public static void sendAvailable(SNet_Player player) {
             foreach (var target in targets(player))
                 send(target, MSG_AVAILABLE, writeVersion);
         }
 
-        /// <summary>
-        /// Asks the player, or every other human when null, for its version, challenge number and
-        /// mod list, and marks those slots as fetching. Returns whether anything was sent.
-        /// </summary>
+        // Asks the player, or every other human when null, for its version, challenge number and
+        // mod list, and marks those slots as fetching. Returns whether anything was sent.
         public static bool sendA2s_Info(SNet_Player player) {
             bool sent = false;
             foreach (var target in targets(player)) {
@@ -195,9 +188,7 @@ namespace SolnoNor
             return sent;
         }
 
-        /// <summary>
-        /// The receiver echoes the index back; the echo sets the slot's ping.
-        /// </summary>
+        // The receiver echoes the index back; the echo sets the slot's ping.
         public static void sendHeartBeat(int slot, uint index) {
             send(slot_SNet[slot], MSG_HEARTBEAT, w => w.Write(index));
         }

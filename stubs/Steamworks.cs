@@ -14,7 +14,7 @@ namespace Steamworks
         public CSteamID(ulong id) { m_SteamID = id; }
     }
 
-    public enum EP2PSend { k_EP2PSendUnreliable, k_EP2PSendUnreliableNoDelay, k_EP2PSendReliable, k_EP2PSendReliableWithBuffering }
+    public enum EP2PSend { k_EP2PSendReliable }
 
     public static class SteamNetworking
     {
@@ -50,12 +50,10 @@ namespace Steamworks
         public static bool IsP2PPacketAvailable(out uint pcubMsgSize, int nChannel = 0)
         {
             var s = Socket();
-            while (pending == null && s.Available > 0)
+            if (pending == null && s.Available > 0)
             {
                 IPEndPoint from = null;
-                try { pending = s.Receive(ref from); }
-                catch (SocketException) { }
-                if (pending != null && pending.Length < 8) pending = null;
+                pending = s.Receive(ref from);
             }
             pcubMsgSize = pending == null ? 0 : (uint)pending.Length - 8;
             return pending != null;
@@ -63,14 +61,14 @@ namespace Steamworks
 
         public static bool ReadP2PPacket(byte[] pubDest, uint cubDest, out uint pcubMsgSize, out CSteamID psteamIDRemote, int nChannel = 0)
         {
-            psteamIDRemote = default;
-            pcubMsgSize = 0;
-            if (!IsP2PPacketAvailable(out uint size) || size > cubDest) return false;
-            psteamIDRemote = new CSteamID(BitConverter.ToUInt64(pending, 0));
-            Array.Copy(pending, 8, pubDest, 0, size);
-            pcubMsgSize = size;
-            pending = null;
-            return true;
+            bool read = IsP2PPacketAvailable(out pcubMsgSize) && pcubMsgSize <= cubDest;
+            psteamIDRemote = new CSteamID(read ? BitConverter.ToUInt64(pending) : 0);
+            if (read)
+            {
+                Array.Copy(pending, 8, pubDest, 0, pcubMsgSize);
+                pending = null;
+            }
+            return read;
         }
     }
 }
