@@ -36,7 +36,7 @@ namespace SolnoNor
             // Each callback stores its new value, so this resets all three counters to zero.
             API.onHumanCountChanged(player_Count, 0);
             API.onAvailableHumanCountChanged(available_Count, 0);
-            API.onModListHumanCountChanged(available_Count, 0);
+            API.onModListHumanCountChanged(completed_Count, 0);
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace SolnoNor
                     if (completed_Count != heartbeat_count)
                     {
                         doUpdate = true;
-                        API.onModListHumanCountChanged(available_Count, heartbeat_count);
+                        API.onModListHumanCountChanged(completed_Count, heartbeat_count);
                     }
 
                     if (doUpdate)
