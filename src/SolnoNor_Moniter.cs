@@ -101,8 +101,7 @@ namespace SolnoNor
                     // initial request.
                     if(Network_Manager.try_times[slot] < 5)
                     {
-                        var SNet = Network_Manager.slot_SNet[slot];
-                        Network_Manager.sendA2s_Info(SNet);
+                        Network_Manager.sendA2s_Info(Network_Manager.slot_SNet[slot]);
                     }
                 }
             }
@@ -127,7 +126,7 @@ namespace SolnoNor
 
                     int current_player_count = 0;
                     int available_count = 0;
-                    int heartbeat_count = 0;
+                    int completed_count = 0;
 
                     bool canSendHeartBeat = false;
                     // Heartbeats go out at most every 0.5 s; distance checks still run every tick
@@ -150,7 +149,7 @@ namespace SolnoNor
                                 available_count++;
 
                                 if (Network_Manager.gotModList[i]){
-                                    heartbeat_count++;
+                                    completed_count++;
                                 }
                                 else{
                                     // Only core users without a completed list are retried;
@@ -178,10 +177,10 @@ namespace SolnoNor
                         API.onAvailableHumanCountChanged(available_Count, available_count);
                     }
 
-                    if (completed_Count != heartbeat_count)
+                    if (completed_Count != completed_count)
                     {
                         doUpdate = true;
-                        API.onModListHumanCountChanged(completed_Count, heartbeat_count);
+                        API.onModListHumanCountChanged(completed_Count, completed_count);
                     }
 
                     if (doUpdate)
