@@ -41,9 +41,7 @@ namespace SolnoNor
         /// </summary>
         public static bool is_Core_VersionSatisfy(string minVer, string maxVer = "9999.999.99")
         {
-            // Must match the literal in Core_Version and Core_VersionString; the three are kept
-            // separately.
-            SemanticVersioning.Version currVersion = new("1.1.2");
+            SemanticVersioning.Version currVersion = Core_Version();
             SemanticVersioning.Version minVersion = new(minVer);
             SemanticVersioning.Version maxVersion = new(maxVer);
             if (currVersion >= minVersion && currVersion <= maxVersion)
@@ -216,7 +214,7 @@ namespace SolnoNor
         public static void onGotModList(int slot, List<string> ModList)
         {
             for (int i = 0; i < ModList.Count; i++) {
-                Logs.debugInfo($"{ModList[i]}");
+                Logs.debugInfo(ModList[i]);
             }
         }
         /// <summary>
