@@ -156,13 +156,12 @@ namespace SolnoNor
             chunks.Add(chunk ?? "");
 
             for (int i = 0; i < chunks.Count; i++) {
-                int index = i;
                 send(player, MSG_A2S_ANSWER, w => {
                     writeVersion(w);
                     w.Write(challengeNumber);
-                    w.Write((uint)index);
+                    w.Write((uint)i);
                     w.Write((uint)chunks.Count);
-                    w.Write(chunks[index]);
+                    w.Write(chunks[i]);
                 });
             }
         }
